@@ -102,6 +102,16 @@ namespace DRAMEVAN.Utils.CE.Misc
                 "&STYLES=default&LAYERS=nexrad-n0r-wmst"+
                 "&time=" + utcTime.ToString("s");
         }
+        public static string MapImage(double lat, double lon, int zoom, int width, int height)
+        {
+            return "http://maps.google.com/maps/api/staticmap?center=" + lat.ToString(System.Globalization.NumberFormatInfo.InvariantInfo) + "," +
+                lon.ToString(System.Globalization.NumberFormatInfo.InvariantInfo) +
+                "&zoom=" + zoom + "&size=" + width + "x" + height + "&maptype=" + GMapType.Roadmap + "&sensor=false";
+        }
+        public static string CellLocation(int mcc, int mnc, int lac, int cellId)
+        {
+            return "http://www.opencellid.org/cell/get?mcc=" + mcc + "&mnc=" + mnc + "&lac=" + lac + "&cellid=" + cellId;
+        }
     }
 
     /// <summary>
@@ -117,6 +127,15 @@ namespace DRAMEVAN.Utils.CE.Misc
     {
         public static string OSM = "OSM";
         public static string Accu = "Accu";
+    }
+    /// <summary>
+    /// The map service's names of its map types.
+    /// </summary>
+    public struct GMapType
+    {
+        public static string Terrain = "terrain";
+        public static string Mobile = "mobile";
+        public static string Roadmap = "roadmap";
     }
     public static class MapHelpers
     {

@@ -375,6 +375,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             this.Name = "frmRadar";
             this.Text = "GPS WR";
             this.Closing += new System.ComponentModel.CancelEventHandler(this.frmRadar_Closing);
+            this.Activated += new System.EventHandler(this.frmRadar_Activated);
             this.ResumeLayout(false);
         }
 
@@ -486,8 +487,8 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             _useGpsForLocation = appSettings.GetSettingDefault("UseGPS") == "1";
             // The setting is in kilobytes; 100 becomes a 102400-byte limit.
             Log.MaxLogSize = Convert.ToInt32(appSettings.GetSettingDefault("MaxLogSize")) * 1024;
-            _connType = appSettings.GetSettingDefault("GpsConnect") == GPSConnect.Bth.ToString() ? 
-                GPSConnect.Bth : GPSConnect.Com;
+            _connType = appSettings.GetSettingDefault("GpsConnect") == GPSConnect.MSFT.ToString() ? 
+                GPSConnect.MSFT : GPSConnect.RAW;
             _alpha = Convert.ToInt32(appSettings.GetSettingDefault("Alpha"));
             _mapType = appSettings.GetSettingDefault("MapType");
             _alphaAuto = appSettings.GetSettingDefault("AlphaAuto") == "1";
