@@ -61,6 +61,8 @@ namespace DRAMEVAN.Utils.CE.Misc
             {
                 m_serialPort1.Close();
                 m_serialPort1.Dispose();
+                // The next start builds a new port, for the port name it is given then.
+                m_serialPort1 = null;
             }
              // reader_doneReading, registered in the constructor, clears m_th here, so the next
              // start builds a new thread, as a Thread object can be started only once.

@@ -325,7 +325,8 @@ namespace DRAMEVAN.Utils.CE.Location
         {
             double v = ParseDouble(value);
             int degrees = (int)(v / 100);
-            double result = degrees + (v - degrees * 100) / 60;
+            // NMEA gives minutes to four places, so eight places of degrees keep every digit.
+            double result = Math.Round(degrees + (v - degrees * 100) / 60, 8);
             return hemisphere == "S" || hemisphere == "W" ? -result : result;
         }
 
@@ -374,7 +375,8 @@ namespace DRAMEVAN.Utils.CE.Location
 
         /// <summary>
         /// Asks the radio for the serving cell, then the cell location service for its position.
-        /// A position of 0,0 stays when either has no answer.
+        /// A position of 0,0 stays when either has no answer. Either way GoodHDOPReceived is then
+        /// set.
         /// </summary>
         private void LookupTower()
         {
@@ -423,9 +425,13 @@ namespace DRAMEVAN.Utils.CE.Location
             {
                 Log.WriteExceptionLog(e.Message, e.StackTrace);
             }
+            // Like the receiver, the provider reports once a second until it is stopped.
             _towerDone = true;
-            RaisePositionReceived(new PositionReceivedEventArgs(_position));
-            _running = false;
+            while (!_stopping)
+            {
+                RaisePositionReceived(new PositionReceivedEventArgs(_position));
+                Thread.Sleep(1000);
+            }
         }
         #endregion
     }
