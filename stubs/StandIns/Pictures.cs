@@ -182,7 +182,7 @@ namespace StandIns
         }
 
         /// <summary>
-        /// Reflectivity in dBZ: storm cells, about one in three squares of 2 degrees, drifting
+        /// Reflectivity in dBZ: storm cells, in about half of the squares of 2 degrees, drifting
         /// east at 0.4 degrees an hour and waxing and waning over some hours.
         /// </summary>
         public static double Field(double lat, double lon, DateTime utc)
@@ -198,12 +198,12 @@ namespace StandIns
                     uint h = (uint)(i * 73856093 ^ j * 19349663);
                     h = (h ^ (h >> 13)) * 0x5bd1e995;
                     h ^= h >> 15;
-                    if (h % 100 >= 35)
+                    if (h % 100 >= 50)
                     {
                         continue;
                     }
                     double cx = i * 2 + (h >> 8 & 255) / 255.0 * 2, cy = j * 2 + (h >> 16 & 255) / 255.0 * 2;
-                    double r = 0.2 + (h >> 24) / 255.0 * 0.5;
+                    double r = 0.3 + (h >> 24) / 255.0 * 0.6;
                     double peak = 45 + 20 * Math.Sin(hours / 3 + h % 13);
                     double dx = (drifted - cx) * Math.Cos(lat * Math.PI / 180), dy = lat - cy;
                     best = Math.Max(best, peak * Math.Exp(-(dx * dx + dy * dy) / (r * r)));

@@ -36,9 +36,13 @@ namespace DRAMEVAN.Utils.CE.Graphic
 
     public static class ImageUtils
     {
+        /// <summary>
+        /// Mono's picture box draws no image that was decoded from JPEG, so JPEG is written as
+        /// PNG; the bitmaps that read the file go by its content, not its name.
+        /// </summary>
         public static void SaveImage(Image image, string path, ImageFormat format)
         {
-            image.Save(path, format);
+            image.Save(path, format.Equals(ImageFormat.Jpeg) ? ImageFormat.Png : format);
         }
 
         /// <summary>
