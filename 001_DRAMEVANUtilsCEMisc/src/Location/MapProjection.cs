@@ -22,25 +22,27 @@ namespace DRAMEVAN.Utils.CE.Location
     }
 
     /// <summary>
-    /// Sinusoidal projection between degrees and metres. Distances along a parallel and along a
-    /// meridian are true, so a metre offset east or north of a point lands that far away.
+    /// Equirectangular projection between degrees and metres, true along every meridian and
+    /// along the parallel of the first point it projects (the map's centre), so metres east or
+    /// north of that point land that far away on the ground.
     /// </summary>
     public class MapProjection
     {
         private const double EarthRadius = 6371000.0;
+        private double _cosParallel = double.NaN;
 
         public PointD Project(PointD lonLat)
         {
-            double lat = lonLat.Y * Math.PI / 180;
-            double lon = lonLat.X * Math.PI / 180;
-            return new PointD(EarthRadius * lon * Math.Cos(lat), EarthRadius * lat);
+            if (double.IsNaN(_cosParallel))
+            {
+                _cosParallel = Math.Cos(lonLat.Y * Math.PI / 180);
+            }
+            return new PointD(EarthRadius * _cosParallel * lonLat.X * Math.PI / 180, EarthRadius * lonLat.Y * Math.PI / 180);
         }
 
         public PointD Deproject(PointD metres)
         {
-            double lat = metres.Y / EarthRadius;
-            double lon = metres.X / (EarthRadius * Math.Cos(lat));
-            return new PointD(lon * 180 / Math.PI, lat * 180 / Math.PI);
+            return new PointD(metres.X / (EarthRadius * _cosParallel) * 180 / Math.PI, metres.Y / EarthRadius * 180 / Math.PI);
         }
     }
 }
