@@ -104,7 +104,8 @@ namespace DRAMEVAN.Utils.CE.Misc
                     byte* fix = pBuffer;
                     psmsa.AddressType = (AddressType)Marshal.ReadInt32((IntPtr)fix);
                     // The address text starts right after the type field.
-                    fix += Marshal.SizeOf(psmsa.AddressType);
+                    // An enum has no marshaled size on the desktop framework; its own size is used.
+                    fix += sizeof(AddressType);
 
                     // Reads up to the first null character.
                     psmsa.Address = Marshal.PtrToStringUni((IntPtr)fix);

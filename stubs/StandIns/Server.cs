@@ -195,8 +195,7 @@ namespace StandIns
                 }
                 else if (!wigs && !Places.Any(p => Token(p) == q["token"]))
                 {
-                    type = "text/plain";
-                    return Encoding.ASCII.GetBytes("invalid token");
+                    return null;
                 }
                 else
                 {
