@@ -82,8 +82,11 @@ namespace Tests
         {
             RadarImage ri = new RadarImage("en-US", "NAM|US|KANSAS CITY|MO|64106", false);
             ri.InitializeLoopStartTime();
+            // The frame before goes to the form, which disposes of it; a failed frame has none.
+            Frame(ri, new Position(39.0997, -94.5786), 0, 120000).Img.Dispose();
             ImageCreatedEventArgs late = Frame(ri, new Position(39.0997, -94.5786), 0, 1);
             Assert.Contains("timed out", late.Message);
+            Assert.Null(late.Img);
 
             bool raised = false;
             ri.ImageCreated += delegate { raised = true; };

@@ -396,6 +396,11 @@ namespace DRAMEVAN.Utils.CE.Misc
                     _loopInt = e.LoopInt;                    
                 }
             }
+            else
+            {
+                // The previous frame has gone to the caller, who has disposed of it by now.
+                _imgMap = null;
+            }
             
             CreateFinalImage(e.Message1, string.Empty, e.Canceled, e.NewStartTime); 
         }
@@ -481,8 +486,7 @@ namespace DRAMEVAN.Utils.CE.Misc
                 }
             }
 
-            // The event is raised on error and cancel too. Img is then whatever bitmap the
-            // previous call left, or null.
+            // The event is raised on error and cancel too. Img is then null.
             this.OnImageCreated(new ImageCreatedEventArgs(_imgMap, message1, !_loop, _loopInt, message2));
         }
 

@@ -72,8 +72,8 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             try
             {
                 RadarImage ri = new RadarImage(CultureInfo.CurrentUICulture.Name, String.Empty, false);
-                pictureBox1.Image = ri.getRadarImage(_city, _state, _type, _geowidth, pictureBox1.Width.ToString(),
-                    pictureBox1.Height.ToString(), _animate, _framecount, _lat, _lon);
+                pictureBox1.Image = ri.getRadarImage(_city, _state, _type, _geowidth, ClientSize.Width.ToString(),
+                    ClientSize.Height.ToString(), _animate, _framecount, _lat, _lon);
             }
             catch (Exception ex)
             {
