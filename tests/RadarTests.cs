@@ -44,8 +44,8 @@ namespace Tests
             ImageCreatedEventArgs got = null;
             ImageCreatedEventHandler handler = delegate(object sender, ImageCreatedEventArgs e) { got = e; };
             ri.ImageCreated += handler;
-            ri.getRadarImageAsync(pos, "100", 240, 268, "false", GMapType.Roadmap, 255, index, 10, index == 0, true,
-                new Position(39.0997, -94.5786), "KANSAS CITY", "id", "v. 1.0.00.0 PRO", timeout, true);
+            ri.getRadarImageAsync(pos, "100", 240, 268, "false", GMapType.Roadmap, 255, index, 10, index == 0, false,
+                new Position(), "", "id", "v. 1.0.00.0 PRO", timeout, true);
             Stopwatch sw = Stopwatch.StartNew();
             while (got == null && sw.ElapsedMilliseconds < 10000)
             {
