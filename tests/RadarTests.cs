@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.Threading;
 using DRAMEVAN.Utils.CE.Graphic;
 using DRAMEVAN.Utils.CE.Location;
@@ -124,16 +125,38 @@ namespace Tests
         }
 
         /// <summary>
-        /// The weather page's radar image address gives the token and the position.
+        /// The weather page's radar image address gives the token and the position, also where
+        /// the device's culture writes numbers with a decimal comma.
         /// </summary>
         [Fact]
         public void RadarParamsComeFromTheWeatherPage()
         {
-            RadarImage ri = new RadarImage("en-US", "NAM|US|KANSAS CITY|MO|64106", true);
-            Bitmap img = ri.getRadarImage("KC", "mi", "100", "240", "268", false, "3", "10");
-            Assert.Equal(3, img.GetFrameCount(FrameDimension.Time));
-            Assert.Throws<System.Net.WebException>(() => new RadarImage("en-US", "NAM|US|NOWHERE|XX|00000", true)
-                .getRadarImage("KC", "mi", "100", "240", "268", false, "1", "10"));
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                RadarImage ri = new RadarImage("en-US", "NAM|US|KANSAS CITY|MO|64106", true);
+                Bitmap img = ri.getRadarImage("KC", "mi", "100", "240", "268", false, "3", "10");
+                Assert.Equal(3, img.GetFrameCount(FrameDimension.Time));
+                // The page's position is Kansas City's: the image is the one asked for there, but
+                // for the time in its label.
+                Bitmap here = ri.getRadarImage("KC", "mi", "100", "240", "268", false, 39.0997, -94.5786, "3", "10");
+                int differ = 0;
+                for (int x = 0; x < 240; x += 4)
+                {
+                    for (int y = 0; y < 268; y += 4)
+                    {
+                        differ += img.GetPixel(x, y) == here.GetPixel(x, y) ? 0 : 1;
+                    }
+                }
+                Assert.InRange(differ, 0, 40);
+                Assert.Throws<System.Net.WebException>(() => new RadarImage("en-US", "NAM|US|NOWHERE|XX|00000", true)
+                    .getRadarImage("KC", "mi", "100", "240", "268", false, "1", "10"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

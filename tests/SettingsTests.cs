@@ -90,6 +90,30 @@ namespace Tests
             Assert.NotEmpty(msg);
         }
 
+        /// <summary>
+        /// A log that is due for rotation but cannot be rotated still takes the entry, after a
+        /// note of the failure.
+        /// </summary>
+        [Fact]
+        public void LogThatCannotBeRotatedStillTakesTheEntry()
+        {
+            File.WriteAllText("log.txt", "old\n", System.Text.Encoding.Unicode);
+            // The backup name is taken by a folder, so the copy fails.
+            Directory.CreateDirectory("log1.txt/log.txt");
+            try
+            {
+                Log.MaxLogSize = 1;
+                Log.WriteExceptionLog("entry", "stack");
+                string log = File.ReadAllText("log.txt");
+                Assert.Equal(2, Regex.Matches(log, "\\[ERROR\\]").Count);
+                Assert.Contains("Msg: entry", log);
+            }
+            finally
+            {
+                Directory.Delete("log1.txt", true);
+            }
+        }
+
         [DllImport("libX11.so.6")]
         private static extern IntPtr XOpenDisplay(string name);
         [DllImport("libX11.so.6")]

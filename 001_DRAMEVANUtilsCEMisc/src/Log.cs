@@ -16,11 +16,16 @@ namespace DRAMEVAN.Utils.CE.Misc
         /// before logging.
         /// </summary>
         public static long MaxLogSize;
+        /// <summary>
+        /// Set while a failed rotation is logged, so that the entry is written without rotating
+        /// again.
+        /// </summary>
+        private static bool _rotationFailed;
 
         public static void WriteExceptionLog(string msg, string stack)
         {
             // Rotation runs before the file is opened, so the new entry goes into a fresh file.
-            CheckLogFileLength();
+            if (!_rotationFailed) CheckLogFileLength();
             try
             {
                 // Appends as UTF-16 text.
@@ -55,7 +60,9 @@ namespace DRAMEVAN.Utils.CE.Misc
             }
             catch (Exception e)
             {
+                _rotationFailed = true;
                 WriteExceptionLog(e.Message, e.StackTrace);
+                _rotationFailed = false;
             }
         }
 

@@ -18,8 +18,14 @@ namespace DRAMEVAN.Utils.CE.Misc
             // The default value of this key is the command line that opens http links.
             string key = @"http\shell\open\command";
             RegistryKey registryKey = Registry.ClassesRoot.OpenSubKey(key, false);
+            // With no key or no command there is no browser path: an empty one.
+            if (registryKey == null)
+            {
+                return string.Empty;
+            }
 
-            string value = (string)registryKey.GetValue(null, null);
+            string value = (string)registryKey.GetValue(null, string.Empty);
+            registryKey.Close();
             
             //Get only executable path
             if (value.IndexOf('"') > -1)
@@ -46,6 +52,7 @@ namespace DRAMEVAN.Utils.CE.Misc
             if (localKey != null)
             {
                 localKey.SetValue(name, value, type); 
+                localKey.Close();
             }
         }
 

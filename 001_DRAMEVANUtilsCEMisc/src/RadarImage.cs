@@ -82,7 +82,7 @@ namespace DRAMEVAN.Utils.CE.Misc
 
         /// <summary>
         /// Gives 0 when the "my" value is missing or unparseable, or when the parameters were never
-        /// fetched. NumberStyles.Any parses with the current culture.
+        /// fetched. The address writes the value with a '.', whatever the current culture.
         /// </summary>
         private double _lat
         {            
@@ -90,7 +90,7 @@ namespace DRAMEVAN.Utils.CE.Misc
             {
                 try
                 {
-                    return double.Parse(_radarUrlParams["my"], System.Globalization.NumberStyles.Any);
+                    return double.Parse(_radarUrlParams["my"], System.Globalization.NumberStyles.Any, System.Globalization.NumberFormatInfo.InvariantInfo);
                 }
                 catch
                 {
@@ -110,7 +110,7 @@ namespace DRAMEVAN.Utils.CE.Misc
             {
                 try
                 {
-                    return double.Parse(_radarUrlParams["mx"], System.Globalization.NumberStyles.Any);
+                    return double.Parse(_radarUrlParams["mx"], System.Globalization.NumberStyles.Any, System.Globalization.NumberFormatInfo.InvariantInfo);
                 }
                 catch
                 {
@@ -386,7 +386,10 @@ namespace DRAMEVAN.Utils.CE.Misc
 
         void ida_WRCImageReceived(object sender, WRCImageReceivedEventArgs e)
         {
-            ida.WRImageReceived -= new WRImageReceivedEventHandler(ida_WRImageReceived);
+            ida.WRCImageReceived -= new WRCImageReceivedEventHandler(ida_WRCImageReceived);
+            // The previous frame has gone to the caller, who has disposed of it by now, so a
+            // result without an image gives none.
+            _imgMap = null;
             if (string.IsNullOrEmpty(e.Message1) && !e.Canceled)
             {
                 if (e.ImgBase != null)
@@ -396,11 +399,6 @@ namespace DRAMEVAN.Utils.CE.Misc
                     _loopInt = e.LoopInt;                    
                 }
             }
-            else
-            {
-                // The previous frame has gone to the caller, who has disposed of it by now.
-                _imgMap = null;
-            }
             
             CreateFinalImage(e.Message1, string.Empty, e.Canceled, e.NewStartTime); 
         }
@@ -408,6 +406,7 @@ namespace DRAMEVAN.Utils.CE.Misc
         void ida_WRImageReceived(object sender, WRImageReceivedEventArgs e)
         {
             ida.WRImageReceived -= new WRImageReceivedEventHandler(ida_WRImageReceived);
+            _imgMap = null;
             if (string.IsNullOrEmpty(e.Message1) && !e.Canceled)
             {
                 if (e.ImgBase != null)
@@ -434,7 +433,7 @@ namespace DRAMEVAN.Utils.CE.Misc
         {
             // Clearing the downloader makes CancelUpdate a no-op once the frame has finished.
             ida = null;
-            if (string.IsNullOrEmpty(message1) && !canceled)
+            if (string.IsNullOrEmpty(message1) && !canceled && _imgMap != null)
             {                
                 // The service's start time is adopted only for the first frame and only when a
                 // loop interval was reported. Later frames keep counting back from the same start.
@@ -486,7 +485,7 @@ namespace DRAMEVAN.Utils.CE.Misc
                 }
             }
 
-            // The event is raised on error and cancel too. Img is then null.
+            // The event is raised on error and cancel too, and when no image came. Img is then null.
             this.OnImageCreated(new ImageCreatedEventArgs(_imgMap, message1, !_loop, _loopInt, message2));
         }
 

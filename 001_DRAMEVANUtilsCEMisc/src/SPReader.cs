@@ -95,6 +95,7 @@ namespace DRAMEVAN.Utils.CE.Misc
                 m_serialPort1.Open();
             }
             _timeoutCnt = 0;
+            m_readed = "";
             while (m_run)
             {
                 Thread.Sleep(100);
@@ -110,14 +111,18 @@ namespace DRAMEVAN.Utils.CE.Misc
                         byte[] data = new byte[n];
                         // Read returns how many bytes arrived, and only those are decoded.
                         int read = m_serialPort1.Read(data, 0, n);
-                        string str = System.Text.Encoding.ASCII.GetString(data, 0, read);
+                        string str = m_readed + System.Text.Encoding.ASCII.GetString(data, 0, read);
                         if (str.Length > 0)
                         {
                             string[] rows = str.Split('\n');
-                            foreach (string row in rows)
+                            // The last piece has no line end yet; it is kept for the next read.
+                            m_readed = rows[rows.Length - 1];
+                            for (int i = 0; i < rows.Length - 1; i++)
                             {
                                 // Trim strips the '\r' left by CRLF line endings.
-                                dataReceived(row.Trim());
+                                string row = rows[i].Trim();
+                                if (row.Length > 0)
+                                    dataReceived(row);
                             }
                         }
                         

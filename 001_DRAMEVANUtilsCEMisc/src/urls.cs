@@ -19,9 +19,9 @@ namespace DRAMEVAN.Utils.CE.Misc
             string url = "http://www.accuweather.com/m/{0}/{1}/{2}/{3}/{4}/{5}/{10}.aspx?anim={6}&lat={7}&lon={8}&zm={9}";
             // The format string fills slot {10} (the map type page name) before the query, so
             // argument order matters. Lat and lon print up to 13 and 12 decimals with at least one
-            // digit after the point, e.g. 40.5 gives "40.5" and 0 gives ".0". ToString uses the
-            // current culture, so a comma decimal separator would go into the address.
-            return string.Format(url, culture, region, country, state, city, zip, animate, lat.ToString("##.############0"), lon.ToString("###.###########0"), geowidth, urlMapType);
+            // digit after the point, e.g. 40.5 gives "40.5" and 0 gives ".0", with a '.' whatever
+            // the current culture.
+            return string.Format(url, culture, region, country, state, city, zip, animate, lat.ToString("##.############0", System.Globalization.NumberFormatInfo.InvariantInfo), lon.ToString("###.###########0", System.Globalization.NumberFormatInfo.InvariantInfo), geowidth, urlMapType);
         }
         public static string WeatherURL(string culture, string location)
         {
@@ -43,8 +43,8 @@ namespace DRAMEVAN.Utils.CE.Misc
                 "h=" + imageheight + "&" +
                 "type=" + type + "&" +
                 "geowidth=" + geowidth +
-                (lat == 0 ? "" : "&lat=" + lat.ToString("##.############0")) +
-                (lon == 0 ? "" : "&lon=" + lon.ToString("###.###########0")) + "&" +
+                (lat == 0 ? "" : "&lat=" + lat.ToString("##.############0", System.Globalization.NumberFormatInfo.InvariantInfo)) +
+                (lon == 0 ? "" : "&lon=" + lon.ToString("###.###########0", System.Globalization.NumberFormatInfo.InvariantInfo)) + "&" +
                 "anim=" + animate_flag + "&" +//show the animation
                 "af=" + framecount; //frames for animation
 
@@ -60,8 +60,8 @@ namespace DRAMEVAN.Utils.CE.Misc
                 "imagesource=US_SIR&" +
                 "imageformat=GIF&" +
                 "branding=&" +
-                "ux="+ lon.ToString("###.###0")+"&" +
-                "uy=" + lat.ToString("##.####0") + "&" +
+                "ux="+ lon.ToString("###.###0", System.Globalization.NumberFormatInfo.InvariantInfo)+"&" +
+                "uy=" + lat.ToString("##.####0", System.Globalization.NumberFormatInfo.InvariantInfo) + "&" +
                 "uzipcode=&" +
                 "ulabel=" + ulabel + "&" +
                 "geounit=" + geounit + "&" +
@@ -69,8 +69,8 @@ namespace DRAMEVAN.Utils.CE.Misc
                 "geowidth=" + geowidth + "&" +
                 "imagewidth=" + imagewidth + "&" +
                 "imageheight=" + imageheight + "&" +
-                "mx="+ lon.ToString("###.###########0")+"&" +
-                "my="+lat.ToString("##.############0")+"&" +
+                "mx="+ lon.ToString("###.###########0", System.Globalization.NumberFormatInfo.InvariantInfo)+"&" +
+                "my="+lat.ToString("##.############0", System.Globalization.NumberFormatInfo.InvariantInfo)+"&" +
                 "framecount="+framecount+"&" +
                 "interval="+interval+"&"+
                 "temp=0";

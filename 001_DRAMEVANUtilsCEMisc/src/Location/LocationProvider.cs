@@ -98,7 +98,6 @@ namespace DRAMEVAN.Utils.CE.Location
         private volatile bool _stopping;
         private bool _fix;
         private bool _towerDone;
-        private string _sentence = String.Empty;
         private Dictionary<int, Satellite> _satsInView;
         private List<int> _satsUsed = new List<int>();
 
@@ -202,23 +201,19 @@ namespace DRAMEVAN.Utils.CE.Location
         }
 
         /// <summary>
-        /// Gets rows of the receiver's output. A sentence cut between two reads comes as two
-        /// pieces, the second not starting with '$', and is joined before it is checked.
+        /// Gets the lines of the receiver's output, one sentence each.
         /// </summary>
-        private void _reader_dataReceived(string data)
+        private void _reader_dataReceived(string sentence)
         {
-            if (_stopping || data.Length == 0)
+            if (_stopping)
             {
                 return;
             }
-            _sentence = data[0] == '$' ? data : _sentence + data;
-            int star = _sentence.LastIndexOf('*');
-            if (star < 0 || star != _sentence.Length - 3)
+            int star = sentence.LastIndexOf('*');
+            if (star < 0 || star != sentence.Length - 3)
             {
                 return;
             }
-            string sentence = _sentence;
-            _sentence = String.Empty;
 
             int checksum = 0;
             for (int i = 1; i < star; i++)
