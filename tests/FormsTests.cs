@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using DRAMEVAN.Apps.CE.GPSWeatherRadar;
@@ -69,10 +70,14 @@ namespace Tests
             Show(f, delegate
             {
                 Field<ComboBox>(f, "cmbZoom").Text = "400";
+                // Deleting the last recent location leaves none selected.
+                Click(f, "btnDelete");
+                Assert.Empty(Field<ComboBox>(f, "cmbRecent").Items);
                 Click(f, "mnuCancel");
             });
             Assert.Equal(before, File.ReadAllText(Paths.Config));
             Assert.False(f.LocationZoomChanged);
+            Assert.Empty(RecentLocations.GetLocations(Paths.Locations));
         }
 
         [Fact]
@@ -147,6 +152,62 @@ namespace Tests
                 Thread.Sleep(100);
             }
             Assert.Matches(@" http://example\.org/\?at=39\.09970*,-94\.57860*&w=100&c=KANSAS CITY\n", File.ReadAllText("browser.log"));
+        }
+
+        /// <summary>
+        /// A tap on the weather site's map, before any image is shown, moves the position by the
+        /// tap's offset from the centre: 24 px east at 100 miles across 240 px.
+        /// </summary>
+        [Fact]
+        public void TapWithoutAnImageMovesTheWeatherSiteMap()
+        {
+            AppSettings settings = new AppSettings(Paths.Config);
+            settings.SetSetting("FirstRun", "0");
+            settings.SetSetting("MapProv", MapProvider.Accu);
+            frmRadar radar = new frmRadar();
+            Show(radar, delegate
+            {
+                PictureBox box = Field<PictureBox>(radar, "pictureBox1");
+                Assert.Null(box.Image);
+                typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(box, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 144, 134, 0) });
+                Position ll = Field<Position>(radar, "_ll");
+                Assert.Equal(39.0997, ll.Latitude, 3);
+                Assert.Equal(-94.5786 + 16.09 / (111.2 * Math.Cos(39.0997 * Math.PI / 180)), ll.Longitude, 2);
+                Assert.NotNull(box.Image);
+                radar.Close();
+            });
+        }
+
+        /// <summary>
+        /// With auto update on, a location update makes the auto updates find the location again:
+        /// here the cell, which has changed in between.
+        /// </summary>
+        [Fact]
+        public void AutoUpdateAfterLocationUpdateFindsTheLocationAgain()
+        {
+            AppSettings settings = new AppSettings(Paths.Config);
+            settings.SetSetting("FirstRun", "0");
+            settings.SetSetting("UseGPS", "0");
+            settings.SetSetting("ShowGpsDetails", "0");
+            Environment.SetEnvironmentVariable("GWR_CELL", "310,410,5021,21001");
+            frmRadar radar = new frmRadar();
+            Show(radar, delegate
+            {
+                Click(radar, "mnuAuto");
+                Click(radar, "mnuUpdateLocRadar");
+                Assert.Equal(39.1012, Field<Position>(radar, "_ll").Latitude);
+
+                Environment.SetEnvironmentVariable("GWR_CELL", "310,410,5021,21002");
+                radar.GetType().GetField("_countdown", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(radar, 1);
+                for (int i = 0; i < 300 && Field<Position>(radar, "_ll").Latitude != 38.979; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(50);
+                }
+                Assert.Equal(38.979, Field<Position>(radar, "_ll").Latitude);
+                radar.Close();
+            });
         }
 
         /// <summary>

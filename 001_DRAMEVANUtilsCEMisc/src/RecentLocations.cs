@@ -13,6 +13,11 @@ namespace DRAMEVAN.Utils.CE.Misc
     public static class RecentLocations
     {
         /// <summary>
+        /// Set when the file was there but could not be read, so that it is not written over.
+        /// </summary>
+        private static bool _unreadable;
+
+        /// <summary>
         /// Writes to recents in xml dataset
         /// </summary>
         public static void SaveLocation(string region, string country, string state, string city, string zip, Position gpsPos, Position cityPos,  string file)
@@ -51,7 +56,8 @@ namespace DRAMEVAN.Utils.CE.Misc
         {
             try
             {
-                dsLctn.WriteXml(file);
+                if (!_unreadable)
+                    dsLctn.WriteXml(file);
             }
             catch(Exception e)
             {
@@ -143,13 +149,15 @@ namespace DRAMEVAN.Utils.CE.Misc
         }
 
         /// <summary>
-        /// A missing or unreadable file gives an empty dataset; read errors are logged, not thrown.
+        /// A missing or unreadable file gives an empty dataset; read errors are logged, not thrown,
+        /// and an unreadable file is kept.
         /// BeginLoadData and EndLoadData suspend notifications, index upkeep and constraints while
         /// ReadXml runs.
         /// </summary>
         private static lctn LoadData(string file)
         {
             lctn _dsLctn = new lctn();
+            _unreadable = false;
             try
             {
                 if (File.Exists(file))
@@ -167,6 +175,7 @@ namespace DRAMEVAN.Utils.CE.Misc
             }
             catch (Exception e)
             {
+                _unreadable = true;
                 Log.WriteExceptionLog(e.Message, e.StackTrace);
             }
             return _dsLctn;

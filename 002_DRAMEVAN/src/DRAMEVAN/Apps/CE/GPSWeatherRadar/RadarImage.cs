@@ -4,6 +4,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
     using System.Collections.Specialized;
     using System.Drawing;
     using DRAMEVAN.Utils.CE.Location;
+    using DRAMEVAN.Utils.CE.Misc;
     using DRAMEVAN.Utils.CE.Web;
     using DRAMEVAN.Utils.CE.Web.HTMLParser;
 
@@ -46,7 +47,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                 {
                     // A missing or non-numeric "my" value gives 0 rather than an exception, so
                     // callers get latitude 0 when the page lacked the parameter.
-                    return double.Parse(_radarUrlParams["my"], System.Globalization.NumberStyles.Any);
+                    return double.Parse(_radarUrlParams["my"], System.Globalization.NumberStyles.Any, System.Globalization.NumberFormatInfo.InvariantInfo);
                 }
                 catch
                 {
@@ -62,7 +63,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                 try
                 {
                     // As with latitude, a missing or unparsable "mx" value falls back to 0.
-                    return double.Parse(_radarUrlParams["mx"], System.Globalization.NumberStyles.Any);
+                    return double.Parse(_radarUrlParams["mx"], System.Globalization.NumberStyles.Any, System.Globalization.NumberFormatInfo.InvariantInfo);
                 }
                 catch
                 {
@@ -82,7 +83,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
 
             // The page address is built from fixed arguments, so the radar settings are read from
             // the same page whatever Location and Culture hold.
-            _radarUrl = urls.WeatherURL("en-us", "NAM", "US", "CO", "Arvada", "80007", "1", new Position(38, -107), "400", "_SIR");
+            _radarUrl = urls.WeatherURL("en-us", "NAM", "US", "CO", "Arvada", "80007", "1", 38, -107, "400", "_SIR");
 
             // Without this step _radarUrlParams stays null, and the overloads that read the token
             // or the page coordinates will fail; pass false only when using the city/state

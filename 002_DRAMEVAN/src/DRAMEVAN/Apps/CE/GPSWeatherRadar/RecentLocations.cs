@@ -10,6 +10,8 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
     internal static class RecentLocations
     {
         private static string _file = Paths.Locations;
+        // Set when the file was there but could not be read, so that it is not written over.
+        private static bool _unreadable;
 
         public static void SaveLocation(string region, string country, string state, string city, string zip, string lat, string lon)
         {
@@ -36,7 +38,8 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                 }
 
                 // Any failure, including a failed write, is only logged; the caller is not told.
-                dataset.WriteXml(_file);
+                if (!_unreadable)
+                    dataset.WriteXml(_file);
             }
             catch (Exception ex)
             {
@@ -104,6 +107,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
         private static lctn LoadData()
         {
             lctn dataset = new lctn();
+            _unreadable = false;
 
             try
             {
@@ -128,6 +132,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             }
             catch (Exception ex)
             {
+                _unreadable = true;
                 Log.WriteExceptionLog(ex.Message, ex.StackTrace);
             }
 

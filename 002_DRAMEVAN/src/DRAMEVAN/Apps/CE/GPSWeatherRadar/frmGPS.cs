@@ -501,7 +501,6 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
 			finally
 			{
 				g.Dispose();
-				gr.Dispose();
 			}
 		}
 

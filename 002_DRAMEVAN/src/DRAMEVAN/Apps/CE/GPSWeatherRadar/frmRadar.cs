@@ -868,14 +868,14 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                     if (!_cancelUpdate)
                     {
                         // When a loop frame with index above 0 fails, the index is raised by one,
-                        // capped at frameCount-1. The decrement in LoopRadar then brings it back
+                        // capped at frameCount. The decrement in LoopRadar then brings it back
                         // to the same index. When frame 0 fails, looping is switched off.
                         if (_curLoopUpdtIx > 0) // could not get first image
                         {
                             _curLoopUpdtIx++;
-                            if (_curLoopUpdtIx > _frameCount - 1)
+                            if (_curLoopUpdtIx > _frameCount)
                             {
-                                _curLoopUpdtIx = _frameCount - 1;
+                                _curLoopUpdtIx = _frameCount;
                             }
                         }
                         else // could not get last image
@@ -1275,7 +1275,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                         {
                             // Each placeholder tag in the stored URL is replaced with the current
                             // value. Latitude and longitude use up to 13 decimals and drop
-                            // trailing zeros.
+                            // trailing zeros, with a '.' whatever the current culture.
                             url = url.Replace(CustomUrlTags.Culture, _cl.Name);
                             url = url.Replace(CustomUrlTags.Region, _region);
                             url = url.Replace(CustomUrlTags.Country, _country);
@@ -1283,8 +1283,8 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                             url = url.Replace(CustomUrlTags.City, _city);
                             url = url.Replace(CustomUrlTags.Zip, _zip);
                             url = url.Replace(CustomUrlTags.Animate, appSettings.GetSettingDefault("Animate"));
-                            url = url.Replace(CustomUrlTags.Lat, _ll.Latitude.ToString("##.############0"));
-                            url = url.Replace(CustomUrlTags.Lon, _ll.Longitude.ToString("##.############0"));
+                            url = url.Replace(CustomUrlTags.Lat, _ll.Latitude.ToString("##.############0", NumberFormatInfo.InvariantInfo));
+                            url = url.Replace(CustomUrlTags.Lon, _ll.Longitude.ToString("##.############0", NumberFormatInfo.InvariantInfo));
                             url = url.Replace(CustomUrlTags.Geowidth, _geowidth);
                             url = url.Replace(CustomUrlTags.RadarType, _imageType);
                             url = url.Replace(CustomUrlTags.Height, pictureBox1.Height.ToString());
@@ -1567,6 +1567,9 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             if (!mnuAuto.Checked)
             {
                 StopAutoUpdate();
+                // Turning auto update off also drops the "update location too" mode, so it must be
+                // chosen again for the next auto update.
+                _autoUpdtWithGPS = false;
                 _autoAccept = appSettings.GetSettingDefault("AutoAccept") == "1";
             }
             else
@@ -1627,9 +1630,6 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
         private void StopAutoUpdate()
         {
             lblCountdown.Visible = false;
-            // Stopping also drops the "update location too" mode, so it must be chosen again for
-            // the next auto update.
-            _autoUpdtWithGPS = false;
             if (_autoUpdtTimer != null)
             {
                 _autoUpdtTimer.Change(-1, -1);
@@ -1741,7 +1741,6 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                 g.DrawLine(myPen, (_tapX - _tickCnt) - 3, (_tapY) + 1, (_tapX + _tickCnt) + 4, (_tapY) + 1);
                 g.DrawLine(myPen, (_tapX) + 1, (_tapY - _tickCnt) - 3, (_tapX) + 1, (_tapY + _tickCnt) + 4);
                 myPen.Dispose();
-                g.Dispose();
             }
         }
 
@@ -1868,10 +1867,10 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             {
                 int cx = pictureBox1.Width / 2;
                 int cy = pictureBox1.Height / 2;
-                // _geowidth is spread over the image width. 100 over 240 px gives about 0.417 per
-                // pixel, so a 24 px offset is 10 units, and times 1609 (metres per mile) is 16090
-                // m.
-                double kmperpix = double.Parse(_geowidth, NumberFormatInfo.InvariantInfo) / pictureBox1.Image.Width;
+                // _geowidth is spread over the image width, or the box's, which images are asked
+                // for at, when none is shown. 100 over 240 px gives about 0.417 per pixel, so a 24
+                // px offset is 10 units, and times 1609 (metres per mile) is 16090 m.
+                double kmperpix = double.Parse(_geowidth, NumberFormatInfo.InvariantInfo) / (pictureBox1.Image != null ? pictureBox1.Image.Width : pictureBox1.Width);
                 double mx = (_tapX - cx) * kmperpix * 1609;
                 double my = (_tapY - cy) * kmperpix * 1609;
                 MapProjection mp = new MapProjection();

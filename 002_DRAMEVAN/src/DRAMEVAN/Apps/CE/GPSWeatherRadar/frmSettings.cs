@@ -187,6 +187,9 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
 
             txtTimeout.Text = appSettings.GetSettingDefault("Timeout", "120000");
             this.chkDisplayCity.Checked = appSettings.GetSettingDefault("DisplayCity", "1") == "1";
+            // Setting an unchecked lookup to false raises no event, so the city option is cleared
+            // and locked to match here.
+            chkLookup_CheckStateChanged(null, null); // emulate state change
             this.chkLegend.Checked = appSettings.GetSettingDefault("ShowLegend", "1") == "1";
             this.numAutoUpdtInt.Value = Decimal.Parse(appSettings.GetSettingDefault("AutoUpdtInt", "15"), System.Globalization.CultureInfo.CurrentUICulture);
             this.chkShowGps.Checked = appSettings.GetSettingDefault("ShowGpsDetails", "1") == "1";
@@ -1323,6 +1326,11 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             // region|country|state|city|zip, optionally followed by cityLat|cityLon. With exactly
             // 5 fields there is no city position, so the location's own lat/lon is reused for the
             // city.
+            // After the last entry is deleted, nothing is selected.
+            if (cmbRecent.SelectedValue == null)
+            {
+                return;
+            }
             string[] sel = cmbRecent.Text.Split('|');
             string[] val = cmbRecent.SelectedValue.ToString().Split('|');
             string cityLat;
