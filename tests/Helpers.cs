@@ -22,7 +22,7 @@ namespace Tests
             {
                 File.Delete(f);
             }
-            File.Copy("../../../../002_DRAMEVAN/gwr.config", Paths.Config, true);
+            File.Copy("../../../../GPSWeatherRadar/gwr.config", Paths.Config, true);
             lock (typeof(ProgramFiles))
             {
                 if (_proxyPort == 0)

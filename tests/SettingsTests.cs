@@ -20,9 +20,9 @@ namespace Tests
         public void SettingsLoadAndSaveAtOnce()
         {
             AppSettings settings = new AppSettings(Paths.Config);
-            string source = File.ReadAllText("../../../../002_DRAMEVAN/src/DRAMEVAN/Apps/CE/GPSWeatherRadar/frmRadar.cs") +
-                File.ReadAllText("../../../../002_DRAMEVAN/src/DRAMEVAN/Apps/CE/GPSWeatherRadar/frmSettings.cs") +
-                File.ReadAllText("../../../../001_DRAMEVANUtilsCEMisc/src/RecentLocations.cs");
+            string source = File.ReadAllText("../../../../GPSWeatherRadar/src/DRAMEVAN/Apps/CE/GPSWeatherRadar/frmRadar.cs") +
+                File.ReadAllText("../../../../GPSWeatherRadar/src/DRAMEVAN/Apps/CE/GPSWeatherRadar/frmSettings.cs") +
+                File.ReadAllText("../../../../DRAMEVAN.Utils.CE/src/RecentLocations.cs");
             foreach (Match m in Regex.Matches(source, "GetSettingDefault\\(\"(\\w+)\"\\)"))
             {
                 Assert.True(Regex.IsMatch(File.ReadAllText(Paths.Config), "key=\"" + m.Groups[1].Value + "\""), m.Groups[1].Value);
