@@ -30,8 +30,7 @@ namespace DRAMEVAN.Utils.CE.Misc
     {
         public static string ReplaceTags(string url)
         {
-            string newUrl = url;
-            return newUrl;
+            return url;
         }
 
 
@@ -92,17 +91,17 @@ namespace DRAMEVAN.Utils.CE.Misc
         /// </summary>
         private static custom LoadData(string file)
         {
-            custom _dsUrls = new custom();
+            custom dsUrls = new custom();
             try
             {
                 if (File.Exists(file))
                 {
-                    foreach (System.Data.DataTable table in _dsUrls.Tables)
+                    foreach (System.Data.DataTable table in dsUrls.Tables)
                     {
                         table.BeginLoadData();
                     }
-                    _dsUrls.ReadXml(file);
-                    foreach (System.Data.DataTable table in _dsUrls.Tables)
+                    dsUrls.ReadXml(file);
+                    foreach (System.Data.DataTable table in dsUrls.Tables)
                     {
                         table.EndLoadData();
                     }
@@ -112,7 +111,7 @@ namespace DRAMEVAN.Utils.CE.Misc
             {
                 Log.WriteExceptionLog(e.Message, e.StackTrace);
             }
-            return _dsUrls;
+            return dsUrls;
         }
     }
 

@@ -122,9 +122,9 @@ namespace DRAMEVAN.Utils.CE.Misc
         [DllImport("coredll.dll")]
         private static extern int GetDeviceUniqueID(
             [In, Out] byte[] appdata,
-            int cbApplictionData,
+            int cbApplicationData,
             int dwDeviceIDVersion,
-            [In, Out] byte[] deviceIDOuput,
+            [In, Out] byte[] deviceIDOutput,
             out uint pcbDeviceIDOutput);
 
         /// <summary>

@@ -22,8 +22,8 @@ namespace DRAMEVAN.Utils.CE.Misc
                 // passed to Position first. Parsing uses the invariant culture, so '.' is the
                 // decimal mark on any device locale.
                 string[] latlon = GMap.GeoCode(HttpUtility.UrlEncode(city + ", " + state + " " + zip + ", " + country)).Split(',');
-                NumberFormatInfo m_nfi = NumberFormatInfo.InvariantInfo;
-                return new Position(Double.Parse(latlon[1], m_nfi), Double.Parse(latlon[0], m_nfi));
+                NumberFormatInfo nfi = NumberFormatInfo.InvariantInfo;
+                return new Position(Double.Parse(latlon[1], nfi), Double.Parse(latlon[0], nfi));
             }
             catch
             {

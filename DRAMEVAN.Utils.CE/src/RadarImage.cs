@@ -135,9 +135,8 @@ namespace DRAMEVAN.Utils.CE.Misc
 
         private NameValueCollection getRadarUrlParams()
         {
-            string RadarImgSrc = string.Empty;
             string fullurl = string.Empty;
-            string urlCondition = urls._radarImageUrl();
+            string urlCondition = urls.RadarImageBaseUrl();
             
             string html = GetPageHTML.GetPage(_radarUrl);
 
@@ -322,7 +321,7 @@ namespace DRAMEVAN.Utils.CE.Misc
                                         float strHeight = g.MeasureString(cityName, cityFont).Height;
                                         // The label sits 6 px right of the dot, vertically centred
                                         // on it.
-                                        g.DrawString(cityName, cityFont, aBlackSolidBrush, (float)(cityX - left + 6), cityY - top - strHeight / 2f);
+                                        g.DrawString(cityName, cityFont, aBlackSolidBrush, cityX - left + 6, cityY - top - strHeight / 2f);
                                     }
                                 }
                             }
@@ -429,7 +428,7 @@ namespace DRAMEVAN.Utils.CE.Misc
             CreateFinalImage(e.Message1, e.Message2, e.Canceled, e.NewStartTime); 
         }
 
-        private void CreateFinalImage(string message1, string message2, bool canceled, DateTime adgStartTime)
+        private void CreateFinalImage(string message1, string message2, bool canceled, DateTime newStartTime)
         {
             // Clearing the downloader makes CancelUpdate a no-op once the frame has finished.
             ida = null;
@@ -437,9 +436,9 @@ namespace DRAMEVAN.Utils.CE.Misc
             {                
                 // The service's start time is adopted only for the first frame and only when a
                 // loop interval was reported. Later frames keep counting back from the same start.
-                if (_loopInt != 0 && _index == 0 && adgStartTime != DateTime.MinValue)
+                if (_loopInt != 0 && _index == 0 && newStartTime != DateTime.MinValue)
                 {
-                    _loopStartTimeUTC = adgStartTime;
+                    _loopStartTimeUTC = newStartTime;
                     _loopStartTime = _loopStartTimeUTC.ToLocalTime();
                 }
 
@@ -455,9 +454,9 @@ namespace DRAMEVAN.Utils.CE.Misc
                             float miWidth = g.MeasureString(distance.ToString("0") + " mi", aFont).Width;
                             g.DrawString(distance.ToString("0") + " mi", aFont, aBlackSolidBrush, _width - 2 - miWidth, 2f);
 
-                            using (SolidBrush aWhiteSolidBrush = new SolidBrush(System.Drawing.Color.Red))
+                            using (SolidBrush aRedSolidBrush = new SolidBrush(System.Drawing.Color.Red))
                             {
-                                g.FillEllipse(aWhiteSolidBrush, _width / 2 - 2, _height / 2 - 2, 6, 6);
+                                g.FillEllipse(aRedSolidBrush, _width / 2 - 2, _height / 2 - 2, 6, 6);
                             }
 
                             using (Pen aPen = new Pen(System.Drawing.Color.Black, 2f))
@@ -474,7 +473,7 @@ namespace DRAMEVAN.Utils.CE.Misc
                                 using (Font cityFont = new Font("Arial", 4f, FontStyle.Italic))
                                 {
                                     float strHeight = g.MeasureString(_cityName, cityFont).Height;
-                                    g.DrawString(_cityName, cityFont, aBlackSolidBrush, (float)(cityX - _left + 6), cityY - _top - strHeight / 2f);
+                                    g.DrawString(_cityName, cityFont, aBlackSolidBrush, cityX - _left + 6, cityY - _top - strHeight / 2f);
                                 }
                             }
                             aBlackSolidBrush.Dispose();

@@ -28,14 +28,14 @@ namespace DRAMEVAN.Utils.CE.Misc
                 // GetLastLocation reads fields 5 and 6 of this text as the city latitude and
                 // longitude, so the city position text must split on '|' into exactly two fields.
                 string loc = string.Format("{0}|{1}|{2}|{3}|{4}|{5}", region, country, state, city, zip,cityPos.ToStringFmt());
-                string gpsPos2 = gpsPos.ToStringFmt();
+                string posKey = gpsPos.ToStringFmt();
                 lctn dsLctn = LoadData(file);
                 // The GPS position text is the row key. Saving again at the same spot refreshes
                 // that entry instead of adding a duplicate.
-                lctn.dtLocationsRow row = dsLctn.dtLocations.FindBypos(gpsPos2);
+                lctn.dtLocationsRow row = dsLctn.dtLocations.FindBypos(posKey);
                 if (row == null)
                 {
-                    dsLctn.dtLocations.AdddtLocationsRow(loc, gpsPos2, DateTime.Now);
+                    dsLctn.dtLocations.AdddtLocationsRow(loc, posKey, DateTime.Now);
                 }
                 else
                 {
@@ -156,18 +156,18 @@ namespace DRAMEVAN.Utils.CE.Misc
         /// </summary>
         private static lctn LoadData(string file)
         {
-            lctn _dsLctn = new lctn();
+            lctn dsLctn = new lctn();
             _unreadable = false;
             try
             {
                 if (File.Exists(file))
                 {
-                    foreach (DataTable table in _dsLctn.Tables)
+                    foreach (DataTable table in dsLctn.Tables)
                     {
                         table.BeginLoadData();
                     }
-                    _dsLctn.ReadXml(file);
-                    foreach (DataTable table in _dsLctn.Tables)
+                    dsLctn.ReadXml(file);
+                    foreach (DataTable table in dsLctn.Tables)
                     {
                         table.EndLoadData();
                     }
@@ -178,7 +178,7 @@ namespace DRAMEVAN.Utils.CE.Misc
                 _unreadable = true;
                 Log.WriteExceptionLog(e.Message, e.StackTrace);
             }
-            return _dsLctn;
+            return dsLctn;
         }
 
 

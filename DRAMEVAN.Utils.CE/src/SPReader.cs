@@ -20,11 +20,11 @@ namespace DRAMEVAN.Utils.CE.Misc
         /// This flag is volatile so the worker loop sees the write made by stop.
         /// </summary>
         private static volatile bool m_run = false;
-        private static SerialPort m_serialPort1;
+        private static SerialPort m_serialPort;
         private static string m_port;
         private static int m_baudRate;
         private static bool m_demo;
-        public static string m_readed = "";
+        public static string m_partialLine = "";
 
         public SPReader(string port, int baudRate)
         {
@@ -40,11 +40,11 @@ namespace DRAMEVAN.Utils.CE.Misc
             m_demo = demo;
             if (m_th == null)
             {
-                if (!demo && m_serialPort1 == null)
+                if (!demo && m_serialPort == null)
                 {
-                    m_serialPort1 = new SerialPort(m_port, m_baudRate, Parity.None, 8, StopBits.One);
+                    m_serialPort = new SerialPort(m_port, m_baudRate, Parity.None, 8, StopBits.One);
                 }
-                m_th = new Thread(methodTh);
+                m_th = new Thread(readLoop);
             }
 
             m_run = true;
@@ -59,10 +59,10 @@ namespace DRAMEVAN.Utils.CE.Misc
             Thread.Sleep(1000);
             if (!m_demo)
             {
-                m_serialPort1.Close();
-                m_serialPort1.Dispose();
+                m_serialPort.Close();
+                m_serialPort.Dispose();
                 // The next start builds a new port, for the port name it is given then.
-                m_serialPort1 = null;
+                m_serialPort = null;
             }
              // reader_doneReading, registered in the constructor, clears m_th here, so the next
              // start builds a new thread, as a Thread object can be started only once.
@@ -72,7 +72,7 @@ namespace DRAMEVAN.Utils.CE.Misc
 
         private void reader_doneReading()
         {
-            // Here we can handle done reading e.g. release recources
+            // Here we can handle done reading e.g. release resources
             if (m_th != null)
             {
                 m_th.Abort();// it is not good to use Abort for threading
@@ -83,40 +83,40 @@ namespace DRAMEVAN.Utils.CE.Misc
 
 
 
-        private void methodTh()
+        private void readLoop()
         {
             if (!m_demo)
             {
                 // Open throws if the port is already open, so it is closed first.
-                if (m_serialPort1.IsOpen)
+                if (m_serialPort.IsOpen)
                 {
-                    m_serialPort1.Close();
+                    m_serialPort.Close();
                 }
-                m_serialPort1.Open();
+                m_serialPort.Open();
             }
             _timeoutCnt = 0;
-            m_readed = "";
+            m_partialLine = "";
             while (m_run)
             {
                 Thread.Sleep(100);
                 if (m_demo)
                 {
-                    dataReceived(randomString());
+                    dataReceived(demoSentence());
                 }
                 else
                 {
                     try
                     {
-                        int n = m_serialPort1.ReadBufferSize;
+                        int n = m_serialPort.ReadBufferSize;
                         byte[] data = new byte[n];
                         // Read returns how many bytes arrived, and only those are decoded.
-                        int read = m_serialPort1.Read(data, 0, n);
-                        string str = m_readed + System.Text.Encoding.ASCII.GetString(data, 0, read);
+                        int read = m_serialPort.Read(data, 0, n);
+                        string str = m_partialLine + System.Text.Encoding.ASCII.GetString(data, 0, read);
                         if (str.Length > 0)
                         {
                             string[] rows = str.Split('\n');
                             // The last piece has no line end yet; it is kept for the next read.
-                            m_readed = rows[rows.Length - 1];
+                            m_partialLine = rows[rows.Length - 1];
                             for (int i = 0; i < rows.Length - 1; i++)
                             {
                                 // Trim strips the '\r' left by CRLF line endings.
@@ -129,7 +129,7 @@ namespace DRAMEVAN.Utils.CE.Misc
                     }
                     catch (System.TimeoutException ex)
                     {
-                        m_serialPort1.DiscardInBuffer();
+                        m_serialPort.DiscardInBuffer();
                         // The first 26 timeouts since the thread started are not logged; from the
                         // 27th on, each one is, because the counter is only reset when the thread
                         // starts.
@@ -141,7 +141,7 @@ namespace DRAMEVAN.Utils.CE.Misc
                     }
                     catch (System.OutOfMemoryException ex)
                     {
-                        m_serialPort1.DiscardInBuffer();
+                        m_serialPort.DiscardInBuffer();
                         Log.WriteExceptionLog(ex.Message, ex.StackTrace);
                     }
                     catch (System.Threading.ThreadAbortException)
@@ -156,7 +156,7 @@ namespace DRAMEVAN.Utils.CE.Misc
         }
 
         private int _sample = 1;
-        private string randomString()
+        private string demoSentence()
         {
             // The counter starts at 1, so calls return parts 2, 3, 4, 1 and then repeat the cycle.
             _sample++;

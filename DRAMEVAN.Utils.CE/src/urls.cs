@@ -32,11 +32,9 @@ namespace DRAMEVAN.Utils.CE.Misc
 
         public static string RadarImageURL(double lat, double lon, string city, string state, string type, string geowidth, string imagewidth, string imageheight,string framecount, string animate_flag)
         {
-            string url;
-
             // Values are joined in without URL encoding, so a city or state containing "&" or a
             // space changes the query.
-            url = "http://www.accuweather.com/m/wigs.axd?" +
+            return "http://www.accuweather.com/m/wigs.axd?" +
                 "city=" + city + "&" +
                 "state=" + state + "&" +
                 "w=" + imagewidth + "&" +
@@ -47,16 +45,11 @@ namespace DRAMEVAN.Utils.CE.Misc
                 (lon == 0 ? "" : "&lon=" + lon.ToString("###.###########0", System.Globalization.NumberFormatInfo.InvariantInfo)) + "&" +
                 "anim=" + animate_flag + "&" +//show the animation
                 "af=" + framecount; //frames for animation
-
-            return url;
         }
         public static string RadarImageURL(string token, double lat, double lon, string ulabel, string geounit, string geowidth, string imagewidth, string imageheight, string framecount, string interval)
         {
-            string url;
-
-          
             //US
-            url = "http://wapv4.accu-weather.com/nmigs/wapv4.aspx?token=" + token + "&" +
+            return "http://wapv4.accu-weather.com/nmigs/wapv4.aspx?token=" + token + "&" +
                 "imagesource=US_SIR&" +
                 "imageformat=GIF&" +
                 "branding=&" +
@@ -74,10 +67,8 @@ namespace DRAMEVAN.Utils.CE.Misc
                 "framecount="+framecount+"&" +
                 "interval="+interval+"&"+
                 "temp=0";
-
-            return url;
         }
-        public static string _radarImageUrl()
+        public static string RadarImageBaseUrl()
         {
             return "http://wapv4.accu-weather.com/nmigs/wapv4.aspx?token=";
         }

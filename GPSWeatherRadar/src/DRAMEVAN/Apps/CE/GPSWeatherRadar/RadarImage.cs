@@ -102,7 +102,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             string imageurl = String.Empty;
             // Only the first tag whose src contains this map address is used; the loop stops
             // there.
-            string mapurl = urls._radarImageUrl();
+            string mapurl = urls.RadarImageBaseUrl();
 
             string html = GetPageHTML.GetPage(_radarUrl);
 
