@@ -460,18 +460,18 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
 
         private void LoadSettings()
         {
-            string[] lls = RecentLocations.GetLastLocation(Paths.Config, Paths.Locations);
-            _region = lls[0];
-            _country = lls[1];
-            _state = lls[2];
-            _city = lls[3];
-            _zip = lls[4];
+            string[] lastLocation = RecentLocations.GetLastLocation(Paths.Config, Paths.Locations);
+            _region = lastLocation[0];
+            _country = lastLocation[1];
+            _state = lastLocation[2];
+            _city = lastLocation[3];
+            _zip = lastLocation[4];
             // Commas are turned into dots so coordinates saved under a comma-decimal culture still
             // parse with the invariant format.
-            _ll = new Position(double.Parse(lls[5].Replace(",", "."), NumberFormatInfo.InvariantInfo), 
-                double.Parse(lls[6].Replace(",", "."), NumberFormatInfo.InvariantInfo));
-            _nearestCityPos = new Position(double.Parse(lls[7].Replace(",", "."), NumberFormatInfo.InvariantInfo), 
-                double.Parse(lls[8].Replace(",", "."), NumberFormatInfo.InvariantInfo));
+            _ll = new Position(double.Parse(lastLocation[5].Replace(",", "."), NumberFormatInfo.InvariantInfo), 
+                double.Parse(lastLocation[6].Replace(",", "."), NumberFormatInfo.InvariantInfo));
+            _nearestCityPos = new Position(double.Parse(lastLocation[7].Replace(",", "."), NumberFormatInfo.InvariantInfo), 
+                double.Parse(lastLocation[8].Replace(",", "."), NumberFormatInfo.InvariantInfo));
 
             appSettings = new AppSettings(Paths.Config);
 
@@ -581,7 +581,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             {
                 // Only satellites with a signal-to-noise ratio of at least 5 are counted in the
                 // status text.
-                displaySatus("Acquiring " + (_useGpsForLocation ? "GPS (" + _gpsProvider.Satellites.Where(t => t.Value.SignalToNoiseRatio >= 5).Count().ToString() + ")" : "Tower") + " location...");
+                displayStatus("Acquiring " + (_useGpsForLocation ? "GPS (" + _gpsProvider.Satellites.Where(t => t.Value.SignalToNoiseRatio >= 5).Count().ToString() + ")" : "Tower") + " location...");
             }
         }
 
@@ -592,7 +592,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             // being replaced.
             timer1.Enabled = false;
             ChangeMenuEnable(false);
-            displaySatus("Initializing radar ...");
+            displayStatus("Initializing radar ...");
 
             // All update and loop flags are reset so a cancel left over from an earlier run does
             // not abort this one.
@@ -616,7 +616,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                         _prevLat = _ll.Latitude.ToString("0.00");
                         _prevLon = _ll.Longitude.ToString("0.00");
 
-                        displaySatus("Acquiring " + (_useGpsForLocation ? "GPS (0)" : "Tower") + " location...");
+                        displayStatus("Acquiring " + (_useGpsForLocation ? "GPS (0)" : "Tower") + " location...");
                         // The last known location is saved before acquiring, so it is kept if
                         // acquisition fails.
                         SaveLocation();
@@ -722,7 +722,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             }
             finally
             {
-                displaySatus(String.Empty);
+                displayStatus(String.Empty);
                 ChangeMenuEnable(true);
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
             }
@@ -752,7 +752,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             }
 
             string label = appSettings.GetSettingDefault("MapLocationLabel");
-            string drawCityName = "0";
+            string animateFlag = "0";
             _imageHeight = pictureBox1.Height;
             _imageWidth = pictureBox1.Width;
 
@@ -770,7 +770,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                         // Lookup nearest city
                         if (_cityLookupEnabled)
                         {
-                            displaySatus("Looking up nearest city ...");
+                            displayStatus("Looking up nearest city ...");
                             GeoLookup.GetNearestCity(_ll, _geowidth,
                                 out _region, out _country, out _state, out _city, out _zip, out _distance);
                             // calc city lat lon                                   
@@ -784,7 +784,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             }
 
             Cursor.Current = Cursors.WaitCursor;
-            displaySatus("Acquiring radar image ...");
+            displayStatus("Acquiring radar image ...");
             // The previous image file is deleted before fetching, so a failed fetch does not leave
             // an outdated image to be loaded on the next start.
             DeletePicture(Paths.RadarImage);
@@ -819,14 +819,13 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                 {
                     presetAlpha = MapHelpers.GetPresetAlpha(_geowidth);
                 }
-                int alphaPlus = presetAlpha;
 
                 ri.InitializeLoopStartTime();
                 _gettingImage = true;
                 // Frame index 0 is requested asynchronously. The result arrives through
                 // ri_ImageCreated, which clears _gettingImage.
                 ri.getRadarImageAsync(_ll, _geowidth, _imageWidth, _imageHeight, _sensor,
-                    _mapType, alphaPlus, 0, _loopInterval, updateMap, _drawCity, 
+                    _mapType, presetAlpha, 0, _loopInterval, updateMap, _drawCity, 
                     _nearestCityPos, _city, _devId, _version, _updateTimeout, _showLegend);
 
                 // This pumps messages until the callback clears _gettingImage or the user cancels.
@@ -847,7 +846,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             }
 
             bm = ri.getRadarImage(_city, _state, _imageType, _geowidth, _imageWidth.ToString(), 
-                _imageHeight.ToString(), drawCityName, _frameCount.ToString(), _ll.Latitude, _ll.Longitude);
+                _imageHeight.ToString(), animateFlag, _frameCount.ToString(), _ll.Latitude, _ll.Longitude);
 
             FinishRadarUpdate(bm);
         }
@@ -984,14 +983,14 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
         /// <summary>
         /// displays the message in the winform
         /// </summary>
-        private void displaySatus(string text)
+        private void displayStatus(string text)
         {
             // This can be called from worker threads, so it re-posts itself to the UI thread. An
             // empty text hides the label.
             if (lblStatus.InvokeRequired)
             {
                 lblStatus.BeginInvoke(
-                    new DisplayStatusCallback(displaySatus), new object[] { text });
+                    new DisplayStatusCallback(displayStatus), new object[] { text });
             }
             else
             {
@@ -1187,7 +1186,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
         private void mnuSettings_Click(object sender, EventArgs e)
         {
             bool locationChanged = false;
-            bool oldUseCity = false;
+            bool lookupCity = false;
             try
             {
                 Cursor.Current = Cursors.WaitCursor;
@@ -1208,7 +1207,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                     locationChanged = _settings.LocationZoomChanged;
                     // The LookupCity setting from the dialog decides whether the update after a
                     // location or zoom change looks up the city again.
-                    oldUseCity = _settings.LookupCity;
+                    lookupCity = _settings.LookupCity;
                     LoadSettings();
                 }
                 _settings.Dispose();
@@ -1226,7 +1225,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             }
             if (locationChanged)
             {
-                UpdateRadar(false, oldUseCity, true);
+                UpdateRadar(false, lookupCity, true);
             }
         }
 
@@ -1311,27 +1310,26 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
         {
             _customUrls = CustomUrls.GetUrls(Paths.Custom);
 
-            MenuItem mnuCust = mnuCustom;
             // Handlers are detached before the items are cleared. "&Edit" is always added as the
             // last item.
-            foreach (MenuItem m in mnuCust.MenuItems)
+            foreach (MenuItem m in mnuCustom.MenuItems)
             {
                 m.Click -= new EventHandler(mnuCustom_Click);
             }
 
-            mnuCust.MenuItems.Clear();
+            mnuCustom.MenuItems.Clear();
             foreach (CustomUrlDto u in _customUrls)
             {
                 MenuItem mnuNew = new MenuItem();
                 mnuNew.Text = u.Name;
                 mnuNew.Click += new EventHandler(mnuCustom_Click);
-                mnuCust.MenuItems.Add(mnuNew);
+                mnuCustom.MenuItems.Add(mnuNew);
             }
 
             MenuItem mnuEdit = new MenuItem();
             mnuEdit.Text = "&Edit";
             mnuEdit.Click += new EventHandler(mnuCustom_Click);
-            mnuCust.MenuItems.Add(mnuEdit);
+            mnuCustom.MenuItems.Add(mnuEdit);
         }
 
         private delegate void StartLoopCallback();
@@ -1366,7 +1364,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                     _noLoop = false;
                     _updatingLoop = true;
                     Cursor.Current = Cursors.WaitCursor;
-                    displaySatus("Loading frames (1 of " + _frameCount.ToString() + ")");
+                    displayStatus("Loading frames (1 of " + _frameCount.ToString() + ")");
 
                     CreateRadarImage();
 
@@ -1379,7 +1377,6 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                     {
                         presetAlpha = MapHelpers.GetPresetAlpha(_geowidth);
                     }
-                    int alphaPlus = presetAlpha;
 
                     int loopInt = _loopInterval;
 
@@ -1396,7 +1393,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                         _curLoopUpdtIx = 0;
 
                         ri.getRadarImageAsync(_ll, _geowidth, _imageWidth, _imageHeight, _sensor,
-                            _mapType, alphaPlus, 0, _loopInterval, false, _drawCity, _nearestCityPos, _city, 
+                            _mapType, presetAlpha, 0, _loopInterval, false, _drawCity, _nearestCityPos, _city, 
                             _devId, _version, _updateTimeout, _showLegend);
 
                         while (_gettingImage)
@@ -1432,12 +1429,12 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                     {
                         // With 10 frames and index 9 the status reads "Loading frames (2 of 10)",
                         // because frame 0 counts as the first.
-                        displaySatus("Loading frames (" + (_frameCount - _curLoopUpdtIx + 1).ToString() +
+                        displayStatus("Loading frames (" + (_frameCount - _curLoopUpdtIx + 1).ToString() +
                             " of " + _frameCount.ToString() + ")");
                         _gettingImage = true;
 
                         ri.getRadarImageAsync(_ll, _geowidth, _imageWidth, _imageHeight, _sensor,
-                            _mapType, alphaPlus, _curLoopUpdtIx, _loopInterval, false, _drawCity,
+                            _mapType, presetAlpha, _curLoopUpdtIx, _loopInterval, false, _drawCity,
                             _nearestCityPos, _city, _devId, _version, _updateTimeout, _showLegend);
 
                         while (_gettingImage)
@@ -1485,7 +1482,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             finally
             {
                 ChangeMenuEnable(true);
-                displaySatus(String.Empty);
+                displayStatus(String.Empty);
                 StartAutoUpdate();
                 Cursor.Current = Cursors.Default;
             }
@@ -1507,13 +1504,13 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                     MessageBox.Show("Error saving settings:\n" + ex.Message, "Error");
                     Log.WriteExceptionLog(ex.Message, ex.StackTrace);
                 }
-                displaySatus(String.Empty);
+                displayStatus(String.Empty);
             }
         }
 
         private void SaveSettings(string status)
         {
-            displaySatus(status);
+            displayStatus(status);
             appSettings.SetSetting("LastGeoWidth", _geowidth);
             appSettings.SetSetting("LastType", _imageType);
             appSettings.SetSetting("Distance", _distance.ToString(NumberFormatInfo.InvariantInfo));
@@ -1776,11 +1773,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
 
                 SaveLocation();
 
-                bool mercator = false;
-                if (_useOSM)
-                    mercator = true;
-                
-                CalcullateNewPosition2(mercator);
+                CalculateNewPosition(_useOSM);
 
                 // The city lookup is requested so the label follows the new center.
                 UpdateRadar(false, true, true);
@@ -1846,7 +1839,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
         /// <summary>
         /// Turns the tap offset from the box center into a new center position.
         /// </summary>
-        private void CalcullateNewPosition2(bool mercator) // used for tap navigation to calc distance of tap
+        private void CalculateNewPosition(bool mercator) // used for tap navigation to calc distance of tap
         {
             if (mercator)
             {
@@ -1870,9 +1863,9 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                 // _geowidth is spread over the image width, or the box's, which images are asked
                 // for at, when none is shown. 100 over 240 px gives about 0.417 per pixel, so a 24
                 // px offset is 10 units, and times 1609 (metres per mile) is 16090 m.
-                double kmperpix = double.Parse(_geowidth, NumberFormatInfo.InvariantInfo) / (pictureBox1.Image != null ? pictureBox1.Image.Width : pictureBox1.Width);
-                double mx = (_tapX - cx) * kmperpix * 1609;
-                double my = (_tapY - cy) * kmperpix * 1609;
+                double milesPerPixel = double.Parse(_geowidth, NumberFormatInfo.InvariantInfo) / (pictureBox1.Image != null ? pictureBox1.Image.Width : pictureBox1.Width);
+                double mx = (_tapX - cx) * milesPerPixel * 1609;
+                double my = (_tapY - cy) * milesPerPixel * 1609;
                 MapProjection mp = new MapProjection();
                 PointD p = mp.Project(new PointD(_ll.Longitude, _ll.Latitude));
                 

@@ -121,10 +121,10 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             }
         }
 
-        public frmSettings(AppSettings settings, int maxFrameCunt)
+        public frmSettings(AppSettings settings, int maxFrameCount)
         {
             InitializeComponent();
-            _maxFrameCount = maxFrameCunt;
+            _maxFrameCount = maxFrameCount;
 
             cmbMapType.Items.Add(GMapType.Terrain);
             cmbMapType.Items.Add(GMapType.Mobile);
