@@ -92,7 +92,7 @@ namespace Tests
             {
                 Field<TextBox>(f, "txtLat").Text = 38.43.ToString();
                 Field<TextBox>(f, "txtLon").Text = (-96.55).ToString();
-                Click(f, "cmbLookup");
+                Click(f, "btnLookup");
                 // The look-up searches 400 km for a postal code.
                 Assert.Equal("TOPEKA", Field<TextBox>(f, "txtCity").Text);
                 Assert.Equal("US", Field<TextBox>(f, "txtCountry").Text);
@@ -103,7 +103,7 @@ namespace Tests
                 Field<TextBox>(f, "txtState").Text = "CO";
                 Field<TextBox>(f, "txtZip").Text = "";
                 Field<TextBox>(f, "txtCountry").Text = "";
-                Click(f, "cmbLookup");
+                Click(f, "btnLookup");
                 Assert.Equal(39.7392.ToString(Position.DefaultFormat), Field<TextBox>(f, "txtLat").Text);
                 Assert.Equal((-104.9903).ToString(Position.DefaultFormat), Field<TextBox>(f, "txtCityLon").Text);
 

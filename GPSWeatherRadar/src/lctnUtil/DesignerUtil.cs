@@ -8,9 +8,9 @@ namespace lctnUtil
         {
             // The check looks at the assembly that defines int and compares its public key token,
             // which tells the desktop framework apart from the device framework.
-            Assembly designTimePlugInAssembly = typeof(int).Assembly;
-            if (designTimePlugInAssembly != null && 
-                designTimePlugInAssembly.FullName.ToUpper().EndsWith("B77A5C561934E089"))
+            Assembly coreLibrary = typeof(int).Assembly;
+            if (coreLibrary != null && 
+                coreLibrary.FullName.ToUpper().EndsWith("B77A5C561934E089"))
             { // we are running at DT
                 return true;
             }
@@ -19,9 +19,9 @@ namespace lctnUtil
         public static bool IsRunTime()
         {
             // Both methods can return false at once when neither token matches.
-            Assembly inspector_Full_AssemblyInfo = typeof(int).Assembly;
-            if (inspector_Full_AssemblyInfo != null &&
-                inspector_Full_AssemblyInfo.FullName.ToUpper().EndsWith("969DB8053D3322AC"))
+            Assembly coreLibrary = typeof(int).Assembly;
+            if (coreLibrary != null &&
+                coreLibrary.FullName.ToUpper().EndsWith("969DB8053D3322AC"))
             { //we are running at RT
                 return true;
             }

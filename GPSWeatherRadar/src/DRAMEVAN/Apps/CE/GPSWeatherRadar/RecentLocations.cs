@@ -111,9 +111,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
 
             try
             {
-                string filedb = _file;
-
-                if (File.Exists(filedb))
+                if (File.Exists(_file))
                 {
                     // Loading is suspended while reading so constraints and indexes are checked
                     // once at the end rather than per row.
@@ -122,7 +120,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
                         table.BeginLoadData();
                     }
 
-                    dataset.ReadXml(filedb);
+                    dataset.ReadXml(_file);
 
                     foreach (DataTable table in dataset.Tables)
                     {

@@ -77,7 +77,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
         private System.Windows.Forms.TextBox txtCityLat;
         private System.Windows.Forms.Label label22;
         private System.Windows.Forms.Label label20;
-        private System.Windows.Forms.Button cmbLookup;
+        private System.Windows.Forms.Button btnLookup;
         private System.Windows.Forms.ComboBox txtRegion;
         private System.Windows.Forms.Panel pnlActivate;
         private System.Windows.Forms.TextBox txtKey;
@@ -232,7 +232,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             this.tabControl1 = new System.Windows.Forms.TabControl();
             this.tabPage1 = new System.Windows.Forms.TabPage();
             this.txtRegion = new System.Windows.Forms.ComboBox();
-            this.cmbLookup = new System.Windows.Forms.Button();
+            this.btnLookup = new System.Windows.Forms.Button();
             this.txtCityLon = new System.Windows.Forms.TextBox();
             this.label21 = new System.Windows.Forms.Label();
             this.txtCityLat = new System.Windows.Forms.TextBox();
@@ -485,7 +485,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             // 
             this.tabPage1.AutoScroll = true;
             this.tabPage1.Controls.Add(this.txtRegion);
-            this.tabPage1.Controls.Add(this.cmbLookup);
+            this.tabPage1.Controls.Add(this.btnLookup);
             this.tabPage1.Controls.Add(this.txtCityLon);
             this.tabPage1.Controls.Add(this.label21);
             this.tabPage1.Controls.Add(this.txtCityLat);
@@ -529,14 +529,14 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             this.txtRegion.Size = new System.Drawing.Size(85, 22);
             this.txtRegion.TabIndex = 23;
             // 
-            // cmbLookup
+            // btnLookup
             // 
-            this.cmbLookup.Location = new System.Drawing.Point(153, 110);
-            this.cmbLookup.Name = "cmbLookup";
-            this.cmbLookup.Size = new System.Drawing.Size(60, 18);
-            this.cmbLookup.TabIndex = 4;
-            this.cmbLookup.Text = "Look up";
-            this.cmbLookup.Click += new System.EventHandler(this.cmbLookup_Click);
+            this.btnLookup.Location = new System.Drawing.Point(153, 110);
+            this.btnLookup.Name = "btnLookup";
+            this.btnLookup.Size = new System.Drawing.Size(60, 18);
+            this.btnLookup.TabIndex = 4;
+            this.btnLookup.Text = "Look up";
+            this.btnLookup.Click += new System.EventHandler(this.btnLookup_Click);
             // 
             // txtCityLon
             // 
@@ -1432,7 +1432,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             }
         }
 
-        private void cmbLookup_Click(object sender, EventArgs e)
+        private void btnLookup_Click(object sender, EventArgs e)
         {
             try
             {
