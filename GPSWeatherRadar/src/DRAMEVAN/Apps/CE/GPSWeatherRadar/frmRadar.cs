@@ -125,7 +125,7 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
         private int _loopCnt;
 
         private int _tapX, _tapY;
-        private int _tapX2, _tapY2;
+        private int _downX, _downY;
         private int _startX, _startY;
 
         protected override void Dispose(bool disposing)
@@ -1786,8 +1786,8 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             {
                 // Screen-relative coordinates are used because the box itself moves while it is
                 // dragged.
-                _tapX2 = e.X + pictureBox1.Left;
-                _tapY2 = e.Y + pictureBox1.Top;
+                _downX = e.X + pictureBox1.Left;
+                _downY = e.Y + pictureBox1.Top;
 
                 _startX = pictureBox1.Left;
                 _startY = pictureBox1.Top;
@@ -1823,8 +1823,8 @@ namespace DRAMEVAN.Apps.CE.GPSWeatherRadar
             {
                 if (e.Button == System.Windows.Forms.MouseButtons.Left)
                 {
-                    int xx = e.X - _tapX2;
-                    int yy = e.Y - _tapY2;
+                    int xx = e.X - _downX;
+                    int yy = e.Y - _downY;
                     // The box follows the finger only after more than 10 px of movement, so small
                     // jitter during a tap does not shift the map.
                     if (Math.Abs(xx) > 10 || Math.Abs(yy) > 10)
