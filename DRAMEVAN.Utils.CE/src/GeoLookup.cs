@@ -43,11 +43,11 @@ namespace DRAMEVAN.Utils.CE.Misc
             // Non-numeric text throws here, because only the lookups catch errors.
             LocationLookup(ll, Convert.ToInt32(geowidth) > 400 ? "400" : geowidth, out country,  out state,  out city, out zip, out distance, out msg);
 
-            string country1;
-            RegionLookup(ll, out region, out country1, out msg);
+            string regionCountry;
+            RegionLookup(ll, out region, out regionCountry, out msg);
             // "--" means the region lookup found no country, so the postal-code country is kept.
-            if(country1 != "--")
-                country = country1;
+            if(regionCountry != "--")
+                country = regionCountry;
 
             // If the postal-code search named no place, any nearby place name is used.
             if (String.IsNullOrEmpty(city))

@@ -219,7 +219,7 @@ namespace DRAMEVAN.Utils.CE.Misc
             return ImageDownload.GetImage(urls.RadarImageURL(lat, lon, city, state, type, geowidth, imagewidth, imageheight, framecount, animate_flag));
         }
 
-        public Image getRadarImage(Position curPos, string geowidth, int width, int height, string sensor, string type, int alpha, int index, int loopInterval, bool updateMap, bool drawCity, Position cityPos, string cityName, string di, string v, out bool noLoop, out int newLoopInterval)
+        public Image getRadarImage(Position curPos, string geowidth, int width, int height, string sensor, string type, int alpha, int index, int loopInterval, bool updateMap, bool drawCity, Position cityPos, string cityName, string deviceId, string version, out bool noLoop, out int newLoopInterval)
         {
             int zoomLevel = MapHelpers.GetMapZoomLevel(geowidth);
             MercatorCS m = new MercatorCS(zoomLevel);
@@ -257,14 +257,14 @@ namespace DRAMEVAN.Utils.CE.Misc
             AlphaImage ovImage;
             // A Bitmap built from a file keeps that file locked until disposed. The using block
             // below releases it.
-            Bitmap mapImage = getMap ? ImageDownload.GetMapFromWRWS(curPos.Latitude, curPos.Longitude, zoomLevel, width, height, di, _loopStartTimeUTC) : new Bitmap(Paths.RadarImageMap);
+            Bitmap mapImage = getMap ? ImageDownload.GetMapFromWRWS(curPos.Latitude, curPos.Longitude, zoomLevel, width, height, deviceId, _loopStartTimeUTC) : new Bitmap(Paths.RadarImageMap);
             using (mapImage)
             {
                 if (getMap) ImageUtils.SaveImage(mapImage, Paths.RadarImageMap, ImageFormat.Png);
                 
                 // Frame time is the loop start minus loopInterval * index minutes. Example:
                 // interval 5, index 3 gives 15 minutes before the start.
-                ovImage = ImageDownload.GetOverlayFromWRWS(bbox, width, height, zoomLevel, true, _loopStartTimeUTC.AddMinutes(loopInterval * index * -1), index, di, v, sensor, out ovError, out ovExists, out newLoopInterval);
+                ovImage = ImageDownload.GetOverlayFromWRWS(bbox, width, height, zoomLevel, true, _loopStartTimeUTC.AddMinutes(loopInterval * index * -1), index, deviceId, version, sensor, out ovError, out ovExists, out newLoopInterval);
                 try
                 {
                     // A nonzero value means the service reported its own loop interval. The start
@@ -345,7 +345,7 @@ namespace DRAMEVAN.Utils.CE.Misc
             }
         }
 
-        public void getRadarImageAsync(Position curPos, string geowidth, int width, int height, string sensor, string type, int alpha, int index, int loopInterval, bool updateMap, bool drawCity, Position cityPos, string cityName, string di, string v, int timeout, bool legend)
+        public void getRadarImageAsync(Position curPos, string geowidth, int width, int height, string sensor, string type, int alpha, int index, int loopInterval, bool updateMap, bool drawCity, Position cityPos, string cityName, string deviceId, string version, int timeout, bool legend)
         {
             // Parameters are kept in fields because CreateFinalImage runs later from the download
             // event. A second call before completion overwrites them.
@@ -379,7 +379,7 @@ namespace DRAMEVAN.Utils.CE.Misc
             // Kept in a field so CancelUpdate can reach the running download.
             ida = new ImageDownloadAsync(timeout);
             ida.WRCImageReceived += new WRCImageReceivedEventHandler(ida_WRCImageReceived);
-            ida.GetWRImageFromWRWS(curPos.Latitude, curPos.Longitude, zoomLevel, width, height, di, _loopStartTimeUTC.AddMinutes(_loopInterval * _index * -1), getMap, index, v, sensor, _loopStartTimeUTC, loopInterval, legend, alpha);
+            ida.GetWRImageFromWRWS(curPos.Latitude, curPos.Longitude, zoomLevel, width, height, deviceId, _loopStartTimeUTC.AddMinutes(_loopInterval * _index * -1), getMap, index, version, sensor, _loopStartTimeUTC, loopInterval, legend, alpha);
             
         }
 

@@ -27,7 +27,7 @@ namespace DRAMEVAN.Utils.CE.Web
         /// <summary>
         /// One map of width x height pixels centred on the position, from the map service.
         /// </summary>
-        public static Bitmap GetMapFromWRWS(double lat, double lon, int zoom, int width, int height, string di, DateTime time)
+        public static Bitmap GetMapFromWRWS(double lat, double lon, int zoom, int width, int height, string deviceId, DateTime time)
         {
             return GetImage(urls.MapImage(lat, lon, zoom, width, height));
         }
@@ -38,7 +38,7 @@ namespace DRAMEVAN.Utils.CE.Web
         /// blank overlay, the error text and exists false. The WMS reports no loop interval of its
         /// own, so newLoopInterval is 0.
         /// </summary>
-        public static AlphaImage GetOverlayFromWRWS(string bbox, int width, int height, int zoom, bool useTime, DateTime time, int index, string di, string v, string sensor, out string error, out bool exists, out int newLoopInterval)
+        public static AlphaImage GetOverlayFromWRWS(string bbox, int width, int height, int zoom, bool useTime, DateTime time, int index, string deviceId, string version, string sensor, out string error, out bool exists, out int newLoopInterval)
         {
             error = String.Empty;
             newLoopInterval = 0;

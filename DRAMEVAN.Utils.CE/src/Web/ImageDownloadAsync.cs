@@ -44,7 +44,7 @@ namespace DRAMEVAN.Utils.CE.Web
             _context = SynchronizationContext.Current;
         }
 
-        public void GetWRImageFromWRWS(double lat, double lon, int zoom, int width, int height, string di, DateTime time, bool getMap, int index, string v, string sensor, DateTime loopStartTime, int loopInterval, bool legend, int alpha)
+        public void GetWRImageFromWRWS(double lat, double lon, int zoom, int width, int height, string deviceId, DateTime time, bool getMap, int index, string version, string sensor, DateTime loopStartTime, int loopInterval, bool legend, int alpha)
         {
             _timer = new Timer(delegate { Finish(new WRCImageReceivedEventArgs(null, "Radar image download timed out.", false, 0, DateTime.MinValue, false)); }, null, _timeout, Timeout.Infinite);
             Thread worker = new Thread(delegate()
@@ -52,7 +52,7 @@ namespace DRAMEVAN.Utils.CE.Web
                 WRCImageReceivedEventArgs e;
                 try
                 {
-                    e = GetImage(lat, lon, zoom, width, height, di, time, getMap, index, v, sensor, loopStartTime, legend, alpha);
+                    e = GetImage(lat, lon, zoom, width, height, deviceId, time, getMap, index, version, sensor, loopStartTime, legend, alpha);
                 }
                 catch (Exception ex)
                 {
@@ -76,7 +76,7 @@ namespace DRAMEVAN.Utils.CE.Web
             }
         }
 
-        private WRCImageReceivedEventArgs GetImage(double lat, double lon, int zoom, int width, int height, string di, DateTime time, bool getMap, int index, string v, string sensor, DateTime loopStartTime, bool legend, int alpha)
+        private WRCImageReceivedEventArgs GetImage(double lat, double lon, int zoom, int width, int height, string deviceId, DateTime time, bool getMap, int index, string version, string sensor, DateTime loopStartTime, bool legend, int alpha)
         {
             // The overlay box is the map's extent: the pixel box centred on the position at this
             // zoom, ordered west, south, east, north.
@@ -89,9 +89,9 @@ namespace DRAMEVAN.Utils.CE.Web
             string error;
             bool exists;
             int newLoopInterval;
-            using (Bitmap map = getMap ? ImageDownload.GetMapFromWRWS(lat, lon, zoom, width, height, di, time) : new Bitmap(Paths.RadarImageMap))
+            using (Bitmap map = getMap ? ImageDownload.GetMapFromWRWS(lat, lon, zoom, width, height, deviceId, time) : new Bitmap(Paths.RadarImageMap))
             {
-                using (AlphaImage overlay = ImageDownload.GetOverlayFromWRWS(bbox, width, height, zoom, true, time, index, di, v, sensor, out error, out exists, out newLoopInterval))
+                using (AlphaImage overlay = ImageDownload.GetOverlayFromWRWS(bbox, width, height, zoom, true, time, index, deviceId, version, sensor, out error, out exists, out newLoopInterval))
                 {
                     overlay.Alpha = (uint)alpha;
                     Bitmap merged = (Bitmap)ImageUtils.MergeImages(map, overlay, new Rectangle(0, 0, width, height));
